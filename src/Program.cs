@@ -218,8 +218,7 @@ namespace medsvrping
                     // TRAC#(DESCRIPTION=(...)).
                     if (level == 0 && c == ')')
                     {
-                        modified.Add(Environment.NewLine[0]);
-                        modified.Add(Environment.NewLine[1]);
+                        modified.AddRange(Environment.NewLine);
                     }
                 }
 
