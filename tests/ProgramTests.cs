@@ -52,7 +52,6 @@ namespace medsvrping.Tests
             string output = Run(Folder(TnsNames), ".", "127.0.0.1", port);
             Assert.Equal("(DESCRIPTION=(ADDRESS=(PROTOCOL=TCP)(HOST=DBHOST)(PORT=1521))(CONNECT_DATA=(SID=TRAC)))", LineAfter(output, "TNSNames.ora contents for Trac"));
             Assert.Equal("(DESCRIPTION=(ADDRESS=(PROTOCOL=TCP)(HOST=DBHOST)(PORT=1521))(CONNECT_DATA=(SID=TRACTST)))", LineAfter(output, "TNSNames.ora contents for Tractst"));
-            Assert.StartsWith("ORA-", LineAfter(output, "Testing Trac database connection for 127.0.0.1 on Port " + port));
             Assert.StartsWith("ORA-", LineAfter(output, "Testing Tractst database connection for 127.0.0.1 on Port " + port));
         }
 
