@@ -93,7 +93,7 @@ namespace medsvrping.Tests
             using (var process = Process.Start(info))
             {
                 // Under Mono the driver's pool thread may fail on shutdown; stderr is read and left.
-                var error = process.StandardError.ReadToEndAsync();
+                _ = process.StandardError.ReadToEndAsync();
                 string output = process.StandardOutput.ReadToEnd();
                 process.WaitForExit();
                 return output;
