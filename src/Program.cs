@@ -232,10 +232,13 @@ namespace medsvrping
                     while ((line = reader.ReadLine()) != null)
                     {
                         string[] parts = line.Split('#');
-                        // parts[0] is the alias and parts[1] is its description. A repeated alias
-                        // makes Add throw, and a line with no '#' makes parts[1] throw. Either
-                        // exception reaches the catch in Main, which skips the remaining checks.
-                        dict.Add(parts[0], parts[1]);
+                        // parts[0] is the alias and parts[1] is its description. A line with no
+                        // '#' is skipped, and of a repeated alias the first entry is kept, so the
+                        // connection checks still run.
+                        if (parts.Length > 1 && !dict.ContainsKey(parts[0]))
+                        {
+                            dict.Add(parts[0], parts[1]);
+                        }
                     }
                 }
                 // The keys were upper-cased when the file was read, so the name being looked up

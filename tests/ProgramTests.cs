@@ -69,10 +69,11 @@ namespace medsvrping.Tests
             output = Run(Folder(TnsNames), null, "127.0.0.1", port);
             Assert.StartsWith("TNS_ADMIN variable not set\n", output);
             Assert.Equal("Tnsnames.ora not found", LineAfter(output, "TNSNames.ora contents for Trac"));
-            // A repeated alias ends the run with the exception's message, before any connection.
-            output = Run(Folder("TRAC=(A=1)\nTRAC=(A=2)\n"), ".", "127.0.0.1", port);
-            Assert.Contains("same key", output);
-            Assert.DoesNotContain("Testing", output);
+            // Of a repeated alias the first entry is kept, a line with no alias is skipped, and the
+            // connections are still tested.
+            output = Run(Folder("TRAC=(A=1)\nTRAC=(A=2)\n(A=3)\n"), ".", "127.0.0.1", port);
+            Assert.Equal("(A=1)", LineAfter(output, "TNSNames.ora contents for Trac"));
+            Assert.StartsWith("ORA-", LineAfter(output, "Testing Tractst database connection for 127.0.0.1 on Port " + port));
         }
 
         // Runs medsvrping under mono in the folder given, as a user does, and returns what it
