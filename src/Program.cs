@@ -119,7 +119,7 @@ namespace medsvrping
                     try
                     {
                         cmd.CommandTimeout = timeout; ;
-                        conn.ConnectionTimeout.Equals(timeout);
+                        conn.ConnectionString += "Connection Timeout=" + timeout + ";";
                         conn.Open();
                         // Running the query checks that the session can actually run SQL, not just
                         // that the connection opened.
