@@ -101,10 +101,7 @@ namespace medsvrping
             string connStr = "Data Source=(DESCRIPTION = (ADDRESS_LIST =(ADDRESS = (PROTOCOL = " + protocol + ")(HOST = " + servername + ")(PORT = " + port + ")))(CONNECT_DATA =(SID = " + dbName + ")));User Id=medselect;Password=YOUR_PASSWORD;";
             string sql = "select name from v$database order by name";
 
-            var calculation = "";
-            calculation = Test_DB_Connection(connStr, sql, (int)5);
-
-            return calculation;
+            return Test_DB_Connection(connStr, sql, 5);
         }
         
         public static string Test_DB_Connection(string testConnectionString, string testSQL, int timeout = 5)
@@ -118,7 +115,7 @@ namespace medsvrping
                 {
                     try
                     {
-                        cmd.CommandTimeout = timeout; ;
+                        cmd.CommandTimeout = timeout;
                         conn.ConnectionString += "Connection Timeout=" + timeout + ";";
                         conn.Open();
                         // Running the query checks that the session can actually run SQL, not just
@@ -222,9 +219,7 @@ namespace medsvrping
                     }
                 }
 
-                var result = new string(modified.ToArray());
-
-                tnsData = result;
+                tnsData = new string(modified.ToArray());
                 Dictionary<string, string> dict = new Dictionary<string, string>();
                 using (StringReader reader = new StringReader(tnsData))
                 {
@@ -245,8 +240,7 @@ namespace medsvrping
                 // must be upper-cased too.
                 if (dict.ContainsKey(arg.ToUpper()))
                 {
-                    string databasedata = dict[arg.ToUpper()];
-                    tnsPath = databasedata;
+                    tnsPath = dict[arg.ToUpper()];
                 }
                 else
                 {
