@@ -106,7 +106,7 @@ namespace medsvrping
         
         public static string Test_DB_Connection(string testConnectionString, string testSQL, int timeout = 5)
         {
-            var calculation = "";
+            var result = "";
             using (var cmd = DataCommandFactory(testConnectionString, testSQL))
             {
                 // The connection belongs to the command and is disposed here, after the command's
@@ -121,18 +121,18 @@ namespace medsvrping
                         // Running the query checks that the session can actually run SQL, not just
                         // that the connection opened.
                         cmd.ExecuteNonQuery();
-                        calculation = "Connection Successful";
+                        result = "Connection Successful";
                     }
                     catch (Exception ex)
                     {
-                        calculation = ex.Message;
+                        result = ex.Message;
                     }
                 }
             }
             // Pools are cleared after every attempt so that the next database opens a new physical
             // connection and does not reuse one from the pool.
             ClearAllPools();
-            return calculation;
+            return result;
         }
 
         public static IDbCommand DataCommandFactory(String connection, String sQL)
