@@ -172,7 +172,7 @@ namespace medsvrping
                 Console.WriteLine();
                 return "TNS_ADMIN path not exists";
             }
-            string tnsPath = string.Empty;
+            string tnsEntry = string.Empty;
             string tnsData = string.Empty;
             if (System.IO.File.Exists(System.IO.Path.Combine(tns_admin, "tnsnames.ora")))
             {
@@ -240,20 +240,20 @@ namespace medsvrping
                 // must be upper-cased too.
                 if (dict.ContainsKey(arg.ToUpper()))
                 {
-                    tnsPath = dict[arg.ToUpper()];
+                    tnsEntry = dict[arg.ToUpper()];
                 }
                 else
                 {
-                    tnsPath = "Tns value not found in tnsnames.ora";
+                    tnsEntry = "Tns value not found in tnsnames.ora";
                 }
             }
             else
             {
-                tnsPath = "Tnsnames.ora not found";
+                tnsEntry = "Tnsnames.ora not found";
             }
             
 
-            return tnsPath;
+            return tnsEntry;
         }
     }
 }
